@@ -175,6 +175,7 @@ namespace CameraTools
             {
                 m_antiShakeSensitivity                                   = System.Math.Max((double)settings["sldAntiShakeSensitivity"], 0.0);
             }
+            AccelerometerHelper.Instance.StabilityThreshold              = m_antiShakeSensitivity / 100.0;
 
             canvasListbox.Visibility                                     = Visibility.Collapsed;
             Color color                                                  = (Color)Application.Current.Resources["PhoneBackgroundColor"];
