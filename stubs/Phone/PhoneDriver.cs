@@ -310,17 +310,11 @@ namespace StandIn
             return element.IsShown ? element : throw new InvalidOperationException(name + " is not shown.");
         }
 
+        /// <summary>What a person does happens on the UI thread, after what is already queued there.</summary>
         private static void Act(Action action)
         {
-            if (s_onWallClock)
-            {
-                action();
-            }
-            else
-            {
-                Deployment.Current.Dispatcher.BeginInvoke(action);
-                Run();
-            }
+            Deployment.Current.Dispatcher.BeginInvoke(action);
+            Run();
         }
     }
 }
