@@ -42,30 +42,36 @@ namespace System.Windows.Threading
         /// <summary>Runs work off the UI thread, as a device does; the UI thread counts it as busy until it ends.</summary>
         internal void Background(Action action)
         {
+            Busy(1);
+            ThreadPool.QueueUserWorkItem(_ => OffThread(action));
+        }
+
+        /// <summary>Runs work that arrived off the UI thread; what it throws goes on to the UI thread, as the phone's would end the app.</summary>
+        internal void OffThread(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                var info = ExceptionDispatchInfo.Capture(ex);
+                BeginInvoke(() => info.Throw());
+            }
+            finally
+            {
+                Busy(-1);
+            }
+        }
+
+        /// <summary>Counts work under way off the UI thread (+1 when it starts, -1 when it ends).</summary>
+        internal void Busy(int change)
+        {
             lock (m_lock)
             {
-                m_busy++;
+                m_busy += change;
+                Monitor.PulseAll(m_lock);
             }
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                try
-                {
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    var info = ExceptionDispatchInfo.Capture(ex);
-                    BeginInvoke(() => info.Throw());
-                }
-                finally
-                {
-                    lock (m_lock)
-                    {
-                        m_busy--;
-                        Monitor.PulseAll(m_lock);
-                    }
-                }
-            });
         }
 
         internal object Schedule(TimeSpan delay, Action action)

@@ -235,10 +235,16 @@ namespace Microsoft.Phone.Controls
 
         public Uri Source { get; private set; }
 
+        /// <summary>Loads the page off the UI thread and follows its redirects; without a web server it only keeps the address.</summary>
         public void Navigate(Uri uri)
         {
             Source = uri;
-            PhoneDriver.Report("web page " + uri);
+            if (PhoneDriver.WebServer == null)
+            {
+                PhoneDriver.Report("web page " + uri);
+                return;
+            }
+            Dispatcher.Background(() => Source = PhoneWebRequest.Load(uri));
         }
     }
 }

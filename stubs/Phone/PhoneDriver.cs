@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -41,6 +42,9 @@ namespace StandIn
 
         /// <summary>Told each thing the phone shows or plays, as it happens.</summary>
         public static Action<string> Shown { get; set; }
+
+        /// <summary>Where the phone's web requests go, keeping their own host; none: the requests go out as they are.</summary>
+        public static Uri WebServer { get; set; }
 
         public static string AppFolder { get; private set; }
 
@@ -107,6 +111,8 @@ namespace StandIn
             IsolatedStorageSettings.Reset();
             PhoneApplicationService.Current = null;
             Deployment.Current = new Deployment(new Dispatcher());
+            WebRequest.RegisterPrefix("http://", new PhoneWebRequest.Creator());
+            WebRequest.RegisterPrefix("https://", new PhoneWebRequest.Creator());
             AppFolder = System.IO.Path.GetDirectoryName(app.Location);
             string startPage = (string)XDocument.Load(System.IO.Path.Combine(AppFolder, "Properties", "WMAppManifest.xml"))
                 .Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage");

@@ -54,7 +54,11 @@ namespace PhoneConsole
                 return MessageBoxResult.Cancel;
             };
 
-            Console.WriteLine("CameraTools on the console phone. Pictures: " + PhoneDriver.PicturesFolder);
+            string services = Environment.GetEnvironmentVariable("WEBSERVICES_DATA")
+                ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CameraToolsPhone", "WebServices");
+            using WebServices.StandInServer server = WebServices.StandInServer.Start(services);
+            PhoneDriver.WebServer = server.Address;
+            Console.WriteLine("CameraTools on the console phone. Pictures: " + PhoneDriver.PicturesFolder + "; web services at " + server.Address + ", uploads in " + services);
             Console.WriteLine(Help);
             PhoneDriver.Start(typeof(CameraTools.App).Assembly, onWallClock: true);
             PhoneDriver.RunOnWallClock(OnIdle);

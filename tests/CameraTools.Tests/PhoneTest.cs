@@ -22,7 +22,7 @@ namespace CameraTools.Tests
             PhoneDriver.Install();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (PhoneDriver.Frame != null)
             {
