@@ -162,7 +162,7 @@ namespace Microsoft.Devices.Sensors
     }
 
     /// <summary>While started, reads the phone's tilt fifty times a second, off the UI thread.</summary>
-    public sealed class Accelerometer : IDisposable
+    public sealed class Accelerometer
     {
         private Dispatcher m_dispatcher;
         private object m_timer;
@@ -185,11 +185,6 @@ namespace Microsoft.Devices.Sensors
                 m_dispatcher.Cancel(m_timer);
                 m_timer = null;
             }
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private void Read()

@@ -239,8 +239,6 @@ namespace System.Windows.Threading
 
         public TimeSpan Interval { get; set; }
 
-        public bool IsEnabled => m_entry != null;
-
         public event EventHandler Tick;
 
         public void Start()

@@ -53,8 +53,6 @@ namespace System.Windows.Navigation
             m_frame = frame;
         }
 
-        public bool CanGoBack => m_frame.CanGoBack;
-
         public bool Navigate(Uri source)
         {
             return m_frame.Navigate(source);
@@ -86,7 +84,7 @@ namespace Microsoft.Phone.Controls
 
         public event EventHandler<NavigationFailedEventArgs> NavigationFailed;
 
-        public bool CanGoBack => m_backStack.Count > 0;
+        internal bool CanGoBack => m_backStack.Count > 0;
 
         public bool Navigate(Uri source)
         {
@@ -305,10 +303,6 @@ namespace Microsoft.Phone.Shell
 
     public class ApplicationBar
     {
-        public bool IsVisible { get; set; }
-
-        public bool IsMenuEnabled { get; set; }
-
         public IList MenuItems { get; } = new List<object>();
     }
 

@@ -97,9 +97,13 @@ namespace StandIn
             }
         }
 
-        /// <summary>Starts the app as the phone does: Launching, then the frame shows the manifest's start page.</summary>
+        /// <summary>Starts the app as the phone does, after ending the one that runs: Launching, then the frame shows the manifest's start page.</summary>
         public static void Start(Assembly app, bool onWallClock = false)
         {
+            if (Frame != null)
+            {
+                Quit();
+            }
             s_onWallClock = onWallClock;
             lock (s_log)
             {
