@@ -47,7 +47,7 @@ namespace StandIn
 
         public override IAsyncResult BeginGetRequestStream(AsyncCallback callback, object state)
         {
-            return m_request.BeginGetRequestStream(callback, state);
+            return m_request.BeginGetRequestStream(Tracked(callback), state);
         }
 
         public override Stream EndGetRequestStream(IAsyncResult asyncResult)
@@ -55,12 +55,17 @@ namespace StandIn
             return m_request.EndGetRequestStream(asyncResult);
         }
 
-        /// <summary>The UI thread counts the request as busy until its callback has run.</summary>
         public override IAsyncResult BeginGetResponse(AsyncCallback callback, object state)
+        {
+            return m_request.BeginGetResponse(Tracked(callback), state);
+        }
+
+        /// <summary>The UI thread counts the request as busy until its callback has run.</summary>
+        private static AsyncCallback Tracked(AsyncCallback callback)
         {
             Dispatcher dispatcher = Deployment.Current.Dispatcher;
             dispatcher.Busy(1);
-            return m_request.BeginGetResponse(result => dispatcher.OffThread(() => callback(result)), state);
+            return result => dispatcher.OffThread(() => callback(result));
         }
 
         public override WebResponse EndGetResponse(IAsyncResult asyncResult)
