@@ -346,8 +346,8 @@ namespace CameraTools
                 {
                     // Add default and add album entries
                     int defaultIndex = 0;
-                    // These markers are inserted into the engine's own list, so a retry or a
-                    // second load would add them again.
+                    // These markers are inserted into the engine's own list, which the engine
+                    // makes new on each load, so a retry does not add them again.
                     if (m_webservice != Webservice.FlickR)
                     {
                         webEngine.m_albumList.Insert(0, new StringTupple("Default album", "-1_default"));
