@@ -102,11 +102,7 @@ namespace System.Windows.Threading
             TimeSpan end = m_now + span;
             while (true)
             {
-                Action next = Take(TimeSpan.Zero, end);
-                if (next == null)
-                {
-                    next = Take(TimeSpan.FromMilliseconds(50), end);
-                }
+                Action next = Take(end);
                 if (next == null)
                 {
                     lock (m_lock)
@@ -156,7 +152,8 @@ namespace System.Windows.Threading
             }
         }
 
-        private Action Take(TimeSpan grace, TimeSpan end)
+        /// <summary>The next work due by the given time; with none, it waits for work off the UI thread, then a short while more for late work.</summary>
+        private Action Take(TimeSpan end)
         {
             lock (m_lock)
             {
@@ -172,10 +169,10 @@ namespace System.Windows.Threading
                     {
                         Monitor.Wait(m_lock);
                     }
-                    else if (!waited && grace > TimeSpan.Zero)
+                    else if (!waited)
                     {
                         waited = true;
-                        Monitor.Wait(m_lock, grace);
+                        Monitor.Wait(m_lock, TimeSpan.FromMilliseconds(50));
                     }
                     else
                     {
