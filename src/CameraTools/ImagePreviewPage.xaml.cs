@@ -152,6 +152,10 @@ namespace CameraTools
 
         private void savePicture()
         {
+            // A save is already under way; it goes back itself when done.
+            if (textBlockSaving.Visibility == System.Windows.Visibility.Visible)
+                return;
+
             // Stop timer
             stopTimer();
 

@@ -158,9 +158,9 @@ namespace CameraTools
             }
             if (settings.Contains("edtBurstModePicsDelay"))
             {
-                // Negative stored delays and intervals are clamped to 0. A delay of 0 means
-                // capture at once, and a time-lapse interval of 0 never fires again (see
-                // cam_CaptureImageAvailable).
+                // Negative stored delays are clamped to 0, which means capture at once. The
+                // time-lapse interval is clamped to 1, because the timer needs at least one tick
+                // to reach 0 again (see cam_CaptureImageAvailable).
                 m_burstModePicsDelay                                     = System.Math.Max((int)settings["edtBurstModePicsDelay"], 0);
             }
             if (settings.Contains("edtSelfTimerDelay"))
@@ -169,7 +169,7 @@ namespace CameraTools
             }
             if(settings.Contains("edtTimeLapseInterval"))
             {
-                m_timeLapseInterval                                      = System.Math.Max((int)settings["edtTimeLapseInterval"], 0);
+                m_timeLapseInterval                                      = System.Math.Max((int)settings["edtTimeLapseInterval"], 1);
             }
             if (settings.Contains("sldAntiShakeSensitivity"))
             {
@@ -314,8 +314,7 @@ namespace CameraTools
                     savedFlashMode                                       = (FlashMode)settings["flashMode"];
                 }
 
-                // If the saved flash mode is not supported, m_flashMode stays null and the UI
-                // update below dereferences it.
+                // If the saved flash mode is not supported, the first supported one is used.
                 for (int i = 0; i < m_flashModes.Count; ++i)
                 {
                     if (m_flashModes[i].flashMode == savedFlashMode)
@@ -324,6 +323,11 @@ namespace CameraTools
                         m_cam.FlashMode                                  = m_flashMode.flashMode;
                         break;
                     }
+                }
+                if (m_flashMode == null)
+                {
+                    m_flashMode                                          = m_flashModes[0];
+                    m_cam.FlashMode                                      = m_flashMode.flashMode;
                 }
 
                 m_cameraModes                                            = new List<CameraModeEntry>();
@@ -351,7 +355,7 @@ namespace CameraTools
                 // update ui
                 this.Dispatcher.BeginInvoke(() =>
                 {
-                    // m_flashMode and m_cameraMode are expected to be set by the matches above.
+                    // m_flashMode and m_cameraMode are set above.
                     handleImagePress(imgFlash, m_flashMode.ImageName, false);
                     handleImagePress(imgCameraMode, m_cameraMode.ImageName, false);
 
@@ -1084,6 +1088,7 @@ namespace CameraTools
                 {
                     Stream stream                                        = TitleContainer.OpenStream("sounds/beep.wav");
                     SoundEffect effect                                   = SoundEffect.FromStream(stream);
+                    stream.Close();
                     FrameworkDispatcher.Update();
                     effect.Play();
                 }
@@ -1107,6 +1112,7 @@ namespace CameraTools
                     {
                         Stream stream                                    = TitleContainer.OpenStream("sounds/shutter.wav");
                         SoundEffect effect                               = SoundEffect.FromStream(stream);
+                        stream.Close();
                         FrameworkDispatcher.Update();
                         effect.Play();
                     }
@@ -1222,9 +1228,7 @@ namespace CameraTools
                 else if (m_cameraMode.mode == CameraMode.CamMode_TimeLapse)
                 {
                     // Time-lapse restarts the seconds countdown after each image, so the running
-                    // timer fires the next capture m_timeLapseInterval ticks later. An interval of
-                    // 0 makes m_remainingSeconds go negative at the next tick, so
-                    // secondstimer_tick never reaches 0 again.
+                    // timer fires the next capture m_timeLapseInterval ticks later.
                     m_remainingSeconds                                   = m_timeLapseInterval;
                 }
                 else

@@ -166,16 +166,16 @@ namespace CameraTools
                         (originalSize.Height <= dimensions.Height))
                         // no resize necessary
                         dimensions = originalSize;
-                    else if (originalSize.Height < originalSize.Width)
+                    else if (originalSize.Width * dimensions.Height <= originalSize.Height * dimensions.Width)
                     {
-                        // landscape aspect ratio
+                        // aspect ratio no wider than the box: fit the height
                         float resizeRatio = (float)dimensions.Height / (float)originalSize.Height;
                         dimensions.Height = dimensions.Height;
                         dimensions.Width = (float)((int)((float)originalSize.Width * resizeRatio));
                     }
                     else
                     {
-                        // portrait aspect ratio
+                        // aspect ratio wider than the box: fit the width
                         float resizeRatio = (float)dimensions.Width / (float)originalSize.Width;
                         dimensions.Height = (float)((int)((float)originalSize.Height * resizeRatio));
                         dimensions.Width = dimensions.Width;

@@ -71,6 +71,11 @@ namespace CameraTools.Tests
             Assert.Equal(640, UploadWidth());
             OpenUploadPage(("webuploadResizeIdx", 1));
             Assert.Equal(1280, UploadWidth());
+
+            PhoneDriver.Back();
+            MainPage.currentImage = new WriteableBitmap(960, 1280);
+            PhoneDriver.Tap("btnUpload");
+            Assert.Equal(900, UploadWidth());
         }
 
         [Fact]

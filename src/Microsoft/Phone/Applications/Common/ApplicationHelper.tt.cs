@@ -46,7 +46,7 @@ namespace Microsoft.Phone.Applications.Common
             if (IsolatedStorageSettings.ApplicationSettings.Contains(key))
             {
                 // If the value has changed
-                if (IsolatedStorageSettings.ApplicationSettings[key] != value)
+                if (!object.Equals(IsolatedStorageSettings.ApplicationSettings[key], value))
                 {
                     // Store the new value
                     IsolatedStorageSettings.ApplicationSettings[key] = value;
