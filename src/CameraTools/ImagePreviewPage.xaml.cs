@@ -164,8 +164,8 @@ namespace CameraTools
             {
                 // Show please wait
                 textBlockSaving.Visibility = System.Windows.Visibility.Visible;
-                Thread volThread = new Thread(imageSavingWorker);
-                volThread.Start();
+                Thread savingThread = new Thread(imageSavingWorker);
+                savingThread.Start();
             }
             else
                 NavigationService.GoBack();

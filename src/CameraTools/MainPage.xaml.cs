@@ -67,7 +67,7 @@ namespace CameraTools
         private FlashModeEntry m_flashMode                               = null;
         private CameraModeEntry m_cameraMode                             = null;
         private Boolean m_fromTouchCapBtn                                = false;
-        private Boolean m_readForCapture                                 = false;
+        private Boolean m_readyForCapture                                = false;
         private int m_remainingSeconds                                   = 0;
         private int m_remainingPics                                      = 0;
         private DispatcherTimer m_secondsTimer                           = null;
@@ -98,7 +98,7 @@ namespace CameraTools
             }
 
             m_fromTouchCapBtn                                            = false;
-            m_readForCapture                                             = false;
+            m_readyForCapture                                            = false;
             currentImage                                                 = null;
             previewImage.Visibility                                      = Visibility.Collapsed;
             rectangleCamera.Visibility                                   = Visibility.Visible;
@@ -271,7 +271,7 @@ namespace CameraTools
         {
             if (e.Succeeded)
             {
-                m_readForCapture                                         = true;
+                m_readyForCapture                                        = true;
 
                 // get camera resolutions
                 m_camResolutions                                         = new List<Size>();
@@ -771,7 +771,7 @@ namespace CameraTools
                     // Requires both a pending anti-shake picture and no capture in flight.
                     // Readings keep arriving after the first trigger, and this check stops them
                     // from queuing a second capture.
-                    if (m_remainingPics > 0 && m_readForCapture)
+                    if (m_remainingPics > 0 && m_readyForCapture)
                     {
                         if (AccelerometerHelper.Instance.DeviceStable)
                         {
@@ -815,31 +815,31 @@ namespace CameraTools
                 ellipse.Margin                                           = new Thickness(left, top, 0, 0);
                 m_horizonShapes[0]                                       = ellipse;
 
-                int x, y, width1, height1;
+                int x, y, x2, y2;
                 int xoffset                                              = 5;
                 x                                                        = left - xoffset;
                 y                                                        = top + radius;
-                width1                                                   = left + xoffset;
-                height1                                                  = y;
-                m_horizonShapes[1]                                       = getLine(x, y, width1, height1, 4.0, Colors.Red);
+                x2                                                       = left + xoffset;
+                y2                                                       = y;
+                m_horizonShapes[1]                                       = getLine(x, y, x2, y2, 4.0, Colors.Red);
 
                 x                                                        = right - xoffset;
                 y                                                        = top + radius;
-                width1                                                   = right + xoffset;
-                height1                                                  = y;
-                m_horizonShapes[2]                                       = getLine(x, y, width1, height1, 4.0, Colors.Red);
+                x2                                                       = right + xoffset;
+                y2                                                       = y;
+                m_horizonShapes[2]                                       = getLine(x, y, x2, y2, 4.0, Colors.Red);
 
                 x                                                        = left + radius;
                 y                                                        = top + xoffset;
-                width1                                                   = x;
-                height1                                                  = top - xoffset;
-                m_horizonShapes[3]                                       = getLine(x, y, width1, height1, 4.0, Colors.Red);
+                x2                                                       = x;
+                y2                                                       = top - xoffset;
+                m_horizonShapes[3]                                       = getLine(x, y, x2, y2, 4.0, Colors.Red);
 
                 x                                                        = left + radius;
                 y                                                        = bottom + xoffset;
-                width1                                                   = x;
-                height1                                                  = bottom - xoffset;
-                m_horizonShapes[4]                                       = getLine(x, y, width1, height1, 4.0, Colors.Red);
+                x2                                                       = x;
+                y2                                                       = bottom - xoffset;
+                m_horizonShapes[4]                                       = getLine(x, y, x2, y2, 4.0, Colors.Red);
 
                 m_horizonShapes[5]                                       = getLine(left, top + radius, right, top + radius, 4.0, Colors.Red);
                 m_horizonShapes[6]                                       = getLine(left + radius, top, left + radius, bottom, 4.0, Colors.Red);
@@ -893,18 +893,18 @@ namespace CameraTools
             int rcHeight                                                 = 150;
             int rcCornerLen                                              = 60;
             double thickness                                             = 6.0;
-            double thickness2                                            = thickness / 2.0;
+            double halfThickness                                         = thickness / 2.0;
             int left                                                     = (width - rcWidth) / 2;
             int top                                                      = (height - rcHeight) / 2;
 
             m_focusRect[0]                                               = getLine(left, top, left + rcCornerLen, top, thickness, Colors.Red);
-            m_focusRect[1]                                               = getLine(left, top - thickness2, left, top + rcCornerLen, thickness, Colors.Red);
+            m_focusRect[1]                                               = getLine(left, top - halfThickness, left, top + rcCornerLen, thickness, Colors.Red);
             m_focusRect[2]                                               = getLine(left + rcWidth, top, left + rcWidth - rcCornerLen, top, thickness, Colors.Red);
-            m_focusRect[3]                                               = getLine(left + rcWidth, top - thickness2, left + rcWidth, top + rcCornerLen, thickness, Colors.Red);
+            m_focusRect[3]                                               = getLine(left + rcWidth, top - halfThickness, left + rcWidth, top + rcCornerLen, thickness, Colors.Red);
             m_focusRect[4]                                               = getLine(left, top + rcHeight, left + rcCornerLen, top + rcHeight, thickness, Colors.Red);
-            m_focusRect[5]                                               = getLine(left, top + rcHeight + thickness2, left, top + rcHeight - rcCornerLen, thickness, Colors.Red);
+            m_focusRect[5]                                               = getLine(left, top + rcHeight + halfThickness, left, top + rcHeight - rcCornerLen, thickness, Colors.Red);
             m_focusRect[6]                                               = getLine(left + rcWidth, top + rcHeight, left + rcWidth - rcCornerLen, top + rcHeight, thickness, Colors.Red);
-            m_focusRect[7]                                               = getLine(left + rcWidth, top + rcHeight + thickness2, left + rcWidth, top + rcHeight - rcCornerLen, thickness, Colors.Red);
+            m_focusRect[7]                                               = getLine(left + rcWidth, top + rcHeight + halfThickness, left + rcWidth, top + rcHeight - rcCornerLen, thickness, Colors.Red);
 
             for (int i = 0; i < m_focusRect.Length; ++i)
             {
@@ -954,9 +954,9 @@ namespace CameraTools
                 return true;
             }
 
-            // A capture in flight (m_readForCapture false) also counts as running, so pressing the
+            // A capture in flight (m_readyForCapture false) also counts as running, so pressing the
             // shutter during a capture cancels rather than queues.
-            Boolean stopped                                              = !m_readForCapture;
+            Boolean stopped                                              = !m_readyForCapture;
             if (m_secondsTimer != null)
             {
                 m_secondsTimer.Stop();
@@ -975,7 +975,7 @@ namespace CameraTools
                     counterTxtBox.Visibility                             = Visibility.Collapsed;
                 });
                 m_remainingPics = m_remainingSeconds                     = 0;
-                m_readForCapture                                         = true;
+                m_readyForCapture                                        = true;
                 return true;
             }
 
@@ -1096,15 +1096,15 @@ namespace CameraTools
         }
 
         /// <summary>
-        /// m_readForCapture acts as a one-shot gate. It is cleared before the capture is queued, so
+        /// m_readyForCapture acts as a one-shot gate. It is cleared before the capture is queued, so
         /// repeated triggers (accelerometer readings, ticks) start at most one capture until
         /// cam_CaptureImageAvailable sets it back to true.
         /// </summary>
         private void capturePicture()
         {
-            if (m_readForCapture)
+            if (m_readyForCapture)
             {
-                m_readForCapture                                         = false;
+                m_readyForCapture                                        = false;
 
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
@@ -1201,9 +1201,9 @@ namespace CameraTools
                     e.ImageStream.Close();
                 }
                 // Re-arms capture before the mode bookkeeping, because the burst branch below
-                // calls capturePicture() again and that call does nothing while m_readForCapture
+                // calls capturePicture() again and that call does nothing while m_readyForCapture
                 // is false.
-                m_readForCapture                                         = true;
+                m_readyForCapture                                        = true;
                 Boolean displayCounterWhenFinished                       = false;
                 // Burst and anti-shake count down m_remainingPics per delivered image. With
                 // m_burstModePics = 5, images 1 to 4 each trigger the next capture at once and the

@@ -273,8 +273,8 @@ namespace CameraTools
                 // Truncates toward zero with no range check, so "2.9" is stored as 2 and a
                 // negative entry is stored as typed. Only the delay and interval fields are
                 // floored at 0 when read back.
-                int lPrev = (int)Convert.ToDouble(txtPreviewTimeout.Text);
-                MainPage.saveValueToIsolatedStore(lSettings, "txtPreviewTimeout", lPrev);
+                int lPreviewTimeout = (int)Convert.ToDouble(txtPreviewTimeout.Text);
+                MainPage.saveValueToIsolatedStore(lSettings, "txtPreviewTimeout", lPreviewTimeout);
             }
             catch (Exception ex)
             {
@@ -282,8 +282,8 @@ namespace CameraTools
 
             try
             {
-                int lPrev = (int)Convert.ToDouble(edtBurstModePics.Text);
-                MainPage.saveValueToIsolatedStore(lSettings, "edtBurstModePics", lPrev);
+                int lBurstModePics = (int)Convert.ToDouble(edtBurstModePics.Text);
+                MainPage.saveValueToIsolatedStore(lSettings, "edtBurstModePics", lBurstModePics);
             }
             catch (Exception ex)
             {
@@ -291,8 +291,8 @@ namespace CameraTools
 
             try
             {
-                int lPrev = (int)Convert.ToDouble(edtBurstModePicsDelay.Text);
-                MainPage.saveValueToIsolatedStore(lSettings, "edtBurstModePicsDelay", lPrev);
+                int lBurstModePicsDelay = (int)Convert.ToDouble(edtBurstModePicsDelay.Text);
+                MainPage.saveValueToIsolatedStore(lSettings, "edtBurstModePicsDelay", lBurstModePicsDelay);
             }
             catch (Exception ex)
             {
@@ -300,8 +300,8 @@ namespace CameraTools
 
             try
             {
-                int lPrev = (int)Convert.ToDouble(edtSelfTimerDelay.Text);
-                MainPage.saveValueToIsolatedStore(lSettings, "edtSelfTimerDelay", lPrev);
+                int lSelfTimerDelay = (int)Convert.ToDouble(edtSelfTimerDelay.Text);
+                MainPage.saveValueToIsolatedStore(lSettings, "edtSelfTimerDelay", lSelfTimerDelay);
             }
             catch (Exception ex)
             {
@@ -309,8 +309,8 @@ namespace CameraTools
 
             try
             {
-                int lPrev = (int)Convert.ToDouble(edtTimeLapseInterval.Text);
-                MainPage.saveValueToIsolatedStore(lSettings, "edtTimeLapseInterval", lPrev);
+                int lTimeLapseInterval = (int)Convert.ToDouble(edtTimeLapseInterval.Text);
+                MainPage.saveValueToIsolatedStore(lSettings, "edtTimeLapseInterval", lTimeLapseInterval);
             }
             catch (Exception ex)
             {

@@ -299,8 +299,8 @@ namespace CameraTools
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
-                    MessageBoxResult result1 = MessageBox.Show("Authentication failed. Retry?", "Authentication error", MessageBoxButton.OKCancel);
-                    if (result1 == MessageBoxResult.OK)
+                    MessageBoxResult answer = MessageBox.Show("Authentication failed. Retry?", "Authentication error", MessageBoxButton.OKCancel);
+                    if (answer == MessageBoxResult.OK)
                         webEngine.checkToken();
                     else
                         handleFailure();
@@ -336,8 +336,8 @@ namespace CameraTools
             {
                 if (!result)
                 {
-                    MessageBoxResult result1 = MessageBox.Show("Loading of photo album list failed. Retry?", "Error", MessageBoxButton.OKCancel);
-                    if (result1 == MessageBoxResult.OK)
+                    MessageBoxResult answer = MessageBox.Show("Loading of photo album list failed. Retry?", "Error", MessageBoxButton.OKCancel);
+                    if (answer == MessageBoxResult.OK)
                         webEngine.LoadAlbumList();
                     else
                         handleFailure();
@@ -438,7 +438,7 @@ namespace CameraTools
                 textBlockProgress.Visibility = Visibility.Collapsed;
                 if (!result)
                 {
-                    MessageBoxResult result1 = MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
+                    MessageBoxResult answer = MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
                 }
                 startView();
             });
@@ -473,12 +473,12 @@ namespace CameraTools
                 textBoxMsg.Visibility = Visibility.Collapsed;
 
                 // TwitPic Max Message length is 125 chars
-                string msg1 = textBoxMsg.Text;
-                if (m_webservice == Webservice.TwitPic && msg1.Length > 125 )
-                    msg1 = msg1.Substring(0, 125);
+                string message = textBoxMsg.Text;
+                if (m_webservice == Webservice.TwitPic && message.Length > 125 )
+                    message = message.Substring(0, 125);
 
                 // Must match the file name written in OnNavigatedTo.
-                webEngine.UploadPhoto("webuploadimage.jpg", m_albumId, msg1);
+                webEngine.UploadPhoto("webuploadimage.jpg", m_albumId, message);
             }
         }
 
