@@ -179,8 +179,7 @@ namespace CameraTools
 
             canvasListbox.Visibility                                     = Visibility.Collapsed;
             Color color                                                  = (Color)Application.Current.Resources["PhoneBackgroundColor"];
-            Color tmp                                                    = new Color { A = color.A, R = color.R, G = color.G, B = color.B };
-            canvasListbox.Background                                     = new SolidColorBrush(tmp);
+            canvasListbox.Background                                     = new SolidColorBrush(color);
 
             // The overlays depend on the settings just loaded, and initFocusRectangle must run
             // before drawFocusingRect.
@@ -275,7 +274,7 @@ namespace CameraTools
 
                 // get camera resolutions
                 m_camResolutions                                         = new List<Size>();
-                int count                                                = m_cam.AvailableResolutions.Count<Size>();
+                int count                                                = m_cam.AvailableResolutions.Count();
                 for (int i = 0; i < count; ++i)
                 {
                     m_camResolutions.Add(m_cam.AvailableResolutions.ElementAt(i));
@@ -665,7 +664,7 @@ namespace CameraTools
                 double thickness                                         = 3.0;
 
                 int idx                                                  = 0;
-                double cellwidth                                         = (double)width / (double)m_gridcells;
+                double cellwidth                                         = (double)width / m_gridcells;
                 double x                                                 = cellwidth / 2.0;
                 while (x < width)
                 {
@@ -674,7 +673,7 @@ namespace CameraTools
                     x                                                    += cellwidth;
                 }
 
-                double cellheight                                        = (double)height / (double)m_gridcells;
+                double cellheight                                        = (double)height / m_gridcells;
                 double y                                                 = cellheight / 2.0;
                 while (y < height)
                 {
@@ -1167,7 +1166,7 @@ namespace CameraTools
                     Size size                                            = m_camResolutions[m_captureResIdx];
                     // The bitmap is sized from the resolution selected in m_camResolutions, so
                     // m_captureResIdx must still match m_cam.Resolution when the image arrives.
-                    currentImage                                         = new WriteableBitmap((int)size.Width, (int)m_camResolutions[m_captureResIdx].Height);
+                    currentImage                                         = new WriteableBitmap((int)size.Width, (int)size.Height);
                     // The stream is rewound before each of its three reads: the JPEG decode, the
                     // temp-file copy, and the library save.
                     e.ImageStream.Position                               = 0;

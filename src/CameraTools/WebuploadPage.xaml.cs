@@ -133,7 +133,7 @@ namespace CameraTools
                 if (webUploadResizeIdx > 0)
                 {
                     // resize image first
-                    Size dimensions = new Size((double)MainPage.currentImage.PixelWidth, (double)MainPage.currentImage.PixelHeight);
+                    Size dimensions = new Size(MainPage.currentImage.PixelWidth, MainPage.currentImage.PixelHeight);
                     // selected size
                     switch (webUploadResizeIdx)
                     {
@@ -158,7 +158,7 @@ namespace CameraTools
                     }
 
                     // proportional resize
-                    Size originalSize = new Size((double)MainPage.currentImage.PixelWidth, (double)MainPage.currentImage.PixelHeight);
+                    Size originalSize = new Size(MainPage.currentImage.PixelWidth, MainPage.currentImage.PixelHeight);
 
                     // The picked size is only a bounding box. Images that already fit are kept as
                     // they are, because the code never enlarges.
@@ -171,13 +171,13 @@ namespace CameraTools
                         // aspect ratio no wider than the box: fit the height
                         float resizeRatio = (float)dimensions.Height / (float)originalSize.Height;
                         dimensions.Height = dimensions.Height;
-                        dimensions.Width = (float)((int)((float)originalSize.Width * resizeRatio));
+                        dimensions.Width = (int)((float)originalSize.Width * resizeRatio);
                     }
                     else
                     {
                         // aspect ratio wider than the box: fit the width
                         float resizeRatio = (float)dimensions.Width / (float)originalSize.Width;
-                        dimensions.Height = (float)((int)((float)originalSize.Height * resizeRatio));
+                        dimensions.Height = (int)((float)originalSize.Height * resizeRatio);
                         dimensions.Width = dimensions.Width;
                     }
 
@@ -438,7 +438,7 @@ namespace CameraTools
                 textBlockProgress.Visibility = Visibility.Collapsed;
                 if (!result)
                 {
-                    MessageBoxResult answer = MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
+                    MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
                 }
                 startView();
             });
@@ -619,15 +619,14 @@ namespace CameraTools
             {
                 if (started)
                 {
-                    progressBarUpload.Maximum = (double)total;
+                    progressBarUpload.Maximum = total;
                     progressBarUpload.Minimum = 0;
                     progressBarUpload.Visibility = Visibility.Visible;
                     textBlockProgress.Visibility = Visibility.Visible;
                 }
 
-                progressBarUpload.Value = (double)progress;
-                // {0:d} needs an integer type, which is why the values are cast to int.
-                textBlockProgress.Text = string.Format("Please wait. Uploading {0:d} of {1:d}kb.", (int)(progress / 1024), (int)(total / 1024));
+                progressBarUpload.Value = progress;
+                textBlockProgress.Text = string.Format("Please wait. Uploading {0:d} of {1:d}kb.", progress / 1024, total / 1024);
             });
         }
     }
